@@ -184,7 +184,7 @@ namespace EnableTelroRia
 				keyPRITENO.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
 
 				// only need the WarmUp as a shortcut for a slow-running addin
-				if (keyPRITENO.Name.Contains("Outlook"))
+				if (keyPRITENO.Name.IndexOf("Outlook", StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					keyPRITENO.SetValue("WarmUp", 1, RegistryValueKind.DWord);
 				}

@@ -94,8 +94,8 @@ namespace EnableTelroRia.Tests
 		public void RunningWordShowsTheMessageAndWritesNothing()
 		{
 			PrepareUser(true);
-			var winword = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, "winword");
-			File.Copy("/bin/sleep", winword);
+			var winword = Path.Combine(LocalData, "winword");
+			File.Copy("/bin/sleep", winword, true);
 			var word = Process.Start(winword, "60");
 			var closed = 0;
 			var timer = new Timer { Interval = 500 };

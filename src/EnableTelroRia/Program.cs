@@ -63,25 +63,27 @@ namespace EnableTelroRia
 
 		private static void ClearMetadata()
 		{
-			var metaData = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\VSTO\SolutionMetadata", true);
-
-			if (metaData == null)
-				return;
-
-			// Each matching value holds the name of a subkey, and only that subkey's
-			// compatibleFrameworks value is removed.
-			foreach (var valueName in metaData.GetValueNames().Where(n => n.Contains("TelroRia")))
+			using (var metaData = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\VSTO\SolutionMetadata", true))
 			{
-				TryAndSuppress(() =>
+				if (metaData == null)
+					return;
+
+				// Each matching value holds the name of a subkey, and only that subkey's
+				// compatibleFrameworks value is removed.
+				foreach (var valueName in metaData.GetValueNames().Where(n => n.Contains("TelroRia")))
 				{
-					var subkey = metaData.GetValue(valueName).ToString();
+					TryAndSuppress(() =>
+					{
+						var subkey = metaData.GetValue(valueName).ToString();
 
-					var solutionKey = metaData.OpenSubKey(subkey, true);
-
-					// Each deletion runs on its own, so a missing value or subkey only skips that
-					// one entry.
-					solutionKey?.DeleteValue("compatibleFrameworks");
-				});
+						using (var solutionKey = metaData.OpenSubKey(subkey, true))
+						{
+							// Each deletion runs on its own, so a missing value or subkey only skips that
+							// one entry.
+							solutionKey?.DeleteValue("compatibleFrameworks");
+						}
+					});
+				}
 			}
 		}
 
@@ -91,15 +93,16 @@ namespace EnableTelroRia
 			// failed entry does not stop the others and SetupRegistryKeys still returns true.
 			TryAndSuppress(() =>
 			{
-				var keyPriteno = rootKey.CreateSubKey(regPath);
-
-				if (keyPriteno != null)
+				using (var keyPriteno = rootKey.CreateSubKey(regPath))
 				{
-					SetAddinLoadBehavior(keyPriteno, vstoFileName);
-				}
-				else
-				{
-					throw new Exception($"Unable to create registry key - [{rootKey.Name}\\{regPath}]");
+					if (keyPriteno != null)
+					{
+						SetAddinLoadBehavior(keyPriteno, vstoFileName);
+					}
+					else
+					{
+						throw new Exception($"Unable to create registry key - [{rootKey.Name}\\{regPath}]");
+					}
 				}
 			});
 		}
@@ -109,15 +112,16 @@ namespace EnableTelroRia
 		{
 			TryAndSuppress(() =>
 			{
-				var key32 = rootKey.CreateSubKey(regPath);
-
-				if (key32 != null)
+				using (var key32 = rootKey.CreateSubKey(regPath))
 				{
-					key32.SetValue(keyName, keyValue);
-				}
-				else
-				{
-					throw new Exception($"Unable to create registry key - [{rootKey.Name}\\{regPath}]");
+					if (key32 != null)
+					{
+						key32.SetValue(keyName, keyValue);
+					}
+					else
+					{
+						throw new Exception($"Unable to create registry key - [{rootKey.Name}\\{regPath}]");
+					}
 				}
 			});
 		}
@@ -145,7 +149,8 @@ namespace EnableTelroRia
 				// view covers the other hive when the process runs as 32-bit.
 				if (Environment.Is64BitOperatingSystem)
 				{
-					WriteRegistryStringValue(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), @"SOFTWARE\MICROSOFT\.NETFramework\Security\TrustManager\PromptingLevel", @"MyComputer", "Enabled");
+					using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+						WriteRegistryStringValue(baseKey, @"SOFTWARE\MICROSOFT\.NETFramework\Security\TrustManager\PromptingLevel", @"MyComputer", "Enabled");
 				}
 
                 return true;
@@ -158,35 +163,36 @@ namespace EnableTelroRia
 
 		private static void SetAddinLoadBehavior(RegistryKey registryKey, string vstoFileName)
 		{
-			var keyPRITENO = registryKey.CreateSubKey("TelroRia");
-
-			if (keyPRITENO != null)
+			using (var keyPRITENO = registryKey.CreateSubKey("TelroRia"))
 			{
-				var installDir = Path.Combine(
-					Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-					@"TelroRia\TelroRia");
-
-				// Both checks throw before any value is written, so an existing TelroRia key is
-				// created but left without entries when the files are missing.
-				if (!Directory.Exists(installDir))
-					throw new IOException($"[{installDir}] - installation directory does not exists");
-
-				string manifestFile = Path.Combine(installDir, vstoFileName);
-
-				if (!File.Exists(manifestFile)) throw new IOException($"[{installDir}] - manifest file does not exists");
-
-				keyPRITENO.SetValue("ApplicationName", @"TelroRia for Microsoft Office", RegistryValueKind.String);
-				keyPRITENO.SetValue("Description", @"TelroRia for Microsoft Office", RegistryValueKind.String);
-				keyPRITENO.SetValue("FriendlyName", @"TelroRia for Microsoft Office", RegistryValueKind.String);
-				keyPRITENO.SetValue("InstallPath", installDir, RegistryValueKind.String);
-				keyPRITENO.SetValue("Manifest", VstoHelper.BuildManifestPath(manifestFile), RegistryValueKind.String);
-				// LoadBehavior 3 marks the add-in to load at startup.
-				keyPRITENO.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
-
-				// only need the WarmUp as a shortcut for a slow-running addin
-				if (keyPRITENO.Name.IndexOf("Outlook", StringComparison.OrdinalIgnoreCase) >= 0)
+				if (keyPRITENO != null)
 				{
-					keyPRITENO.SetValue("WarmUp", 1, RegistryValueKind.DWord);
+					var installDir = Path.Combine(
+						Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+						@"TelroRia\TelroRia");
+
+					// Both checks throw before any value is written, so an existing TelroRia key is
+					// created but left without entries when the files are missing.
+					if (!Directory.Exists(installDir))
+						throw new IOException($"[{installDir}] - installation directory does not exists");
+
+					string manifestFile = Path.Combine(installDir, vstoFileName);
+
+					if (!File.Exists(manifestFile)) throw new IOException($"[{installDir}] - manifest file does not exists");
+
+					keyPRITENO.SetValue("ApplicationName", @"TelroRia for Microsoft Office", RegistryValueKind.String);
+					keyPRITENO.SetValue("Description", @"TelroRia for Microsoft Office", RegistryValueKind.String);
+					keyPRITENO.SetValue("FriendlyName", @"TelroRia for Microsoft Office", RegistryValueKind.String);
+					keyPRITENO.SetValue("InstallPath", installDir, RegistryValueKind.String);
+					keyPRITENO.SetValue("Manifest", VstoHelper.BuildManifestPath(manifestFile), RegistryValueKind.String);
+					// LoadBehavior 3 marks the add-in to load at startup.
+					keyPRITENO.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
+
+					// only need the WarmUp as a shortcut for a slow-running addin
+					if (keyPRITENO.Name.IndexOf("Outlook", StringComparison.OrdinalIgnoreCase) >= 0)
+					{
+						keyPRITENO.SetValue("WarmUp", 1, RegistryValueKind.DWord);
+					}
 				}
 			}
 		}

@@ -107,16 +107,16 @@ namespace EnableTelroRia
 			});
 		}
 
-		private static void WriteRegistryStringValue(RegistryKey rootKey, string regPath, string keyName,
-			string keyValue)
+		private static void WriteRegistryStringValue(RegistryKey rootKey, string regPath, string valueName,
+			string value)
 		{
 			TryAndSuppress(() =>
 			{
-				using (var key32 = rootKey.CreateSubKey(regPath))
+				using (var key = rootKey.CreateSubKey(regPath))
 				{
-					if (key32 != null)
+					if (key != null)
 					{
-						key32.SetValue(keyName, keyValue);
+						key.SetValue(valueName, value);
 					}
 					else
 					{
@@ -212,13 +212,10 @@ namespace EnableTelroRia
             }
         }
 
-        /// <summary>
-        /// Despite its name, value is the subkey path and keyName is the value being looked up.
-        /// </summary>
-        private static bool HasValue(string value, string keyName, bool localMachine)
+        private static bool HasValue(string subKeyPath, string valueName, bool localMachine)
         {
-            var key = (localMachine ? Registry.LocalMachine : Registry.CurrentUser).OpenSubKey(value);
-            return key != null && key.GetValue(keyName) != null;
+            var key = (localMachine ? Registry.LocalMachine : Registry.CurrentUser).OpenSubKey(subKeyPath);
+            return key != null && key.GetValue(valueName) != null;
         }
 
         public static void EnablePRITENO()

@@ -93,11 +93,11 @@ namespace EnableTelroRia
 			// failed entry does not stop the others and SetupRegistryKeys still returns true.
 			TryAndSuppress(() =>
 			{
-				using (var keyPriteno = rootKey.CreateSubKey(regPath))
+				using (var addinsKey = rootKey.CreateSubKey(regPath))
 				{
-					if (keyPriteno != null)
+					if (addinsKey != null)
 					{
-						SetAddinLoadBehavior(keyPriteno, vstoFileName);
+						SetAddinLoadBehavior(addinsKey, vstoFileName);
 					}
 					else
 					{

@@ -16,7 +16,7 @@ namespace EnableTelroRia
 		/// The main entry point for the application.
 		/// </summary>
 		[STAThread]
-        private static void Main(params string[] args)
+        private static void Main(string[] args)
         {
 			// Only an exact "/s" as the first argument selects the silent path, and in that path
 			// any exception is swallowed with no UI.

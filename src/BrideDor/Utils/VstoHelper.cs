@@ -18,21 +18,21 @@ namespace BrideDor.Utils
 		private static string FilePathToFileUrl(string filePath)
 		{
 			StringBuilder uri = new StringBuilder();
-			foreach (char v in filePath)
+			foreach (char c in filePath)
 			{
 				// Only '&' is percent-encoded, giving "%26"; every other character, spaces
 				// included, is copied as is.
-				if (v == '&')
+				if (c == '&')
 				{
-					uri.Append(string.Format("%{0:X2}", (int)v));
+					uri.Append(string.Format("%{0:X2}", (int)c));
 				}
-				else if (v == Path.DirectorySeparatorChar || v == Path.AltDirectorySeparatorChar)
+				else if (c == Path.DirectorySeparatorChar || c == Path.AltDirectorySeparatorChar)
 				{
 					uri.Append('/');
 				}
 				else
 				{
-					uri.Append(v);
+					uri.Append(c);
 				}
 			}
 			if (uri.Length >= 2 && uri[0] == '/' && uri[1] == '/') // UNC path
